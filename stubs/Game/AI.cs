@@ -1,5 +1,5 @@
 // Stand-in for the game's creature classes (namespace AIs). Each frame a live AI calls its
-// EnemyModule.UpdateEnemy() (by default a predator or human takes the player as enemy when near),
+// EnemyModule.UpdateEnemy() (by default a predator or human takes the player as enemy when near, else none),
 // walks toward its enemy and, in reach, attacks: DamageModule.OnAnimEvent (a side hit hurts a
 // near player) then DamageModule.GivePlayerDamage (hurts a near player). A human attacks only when
 // its attack goal's ShouldPerform() is true (enemy in its sight list, which holds the player).
@@ -141,11 +141,10 @@ namespace AIs
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateEnemy()
         {
-            if (m_Enemy != null && m_Enemy.IsDead()) m_Enemy = null;
             Player player = Player.Get();
-            if (m_Enemy == null && (Owner.IsPredator() || Owner.IsHuman()) && player != null && !player.IsDead()
-                && Vector3.Distance(Owner.transform.position, player.transform.position) <= SightRange)
-                SetEnemy(player);
+            bool near = player != null && !player.IsDead()
+                && Vector3.Distance(Owner.transform.position, player.transform.position) <= SightRange;
+            SetEnemy((Owner.IsPredator() || Owner.IsHuman()) && near ? player : null);
         }
     }
 
