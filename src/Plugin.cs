@@ -516,6 +516,7 @@ namespace GreenHellTikTokMod
                 }
             }
             spawned.Clear();
+            Allies.Clear();
             waiting.Clear();
             waitingCount = 0;
             Log.LogInfo($"[CLEAR] {removed} bichos removidos");
