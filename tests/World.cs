@@ -68,9 +68,9 @@ sealed class World : IDisposable
     public AI Spawn(AI.AIID id, string extra = "", float x = 0f, float z = 10f)
     {
         int before = Creatures(id).Length;
-        Act($"{{\"type\":\"spawn\",\"id\":\"{id}\",\"user\":\"teste\"{extra}}}");
+        Call("POST", "/action", $"{{\"type\":\"spawn\",\"id\":\"{id}\",\"user\":\"teste\"{extra}}}");
+        Xunit.Assert.True(Until(() => Creatures(id).Length > before, 60));
         AI ai = Creatures(id).Last();
-        Xunit.Assert.Equal(before + 1, Creatures(id).Length);
         ai.transform.position = new Vector3(x, 0f, z);
         return ai;
     }

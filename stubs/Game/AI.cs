@@ -1,6 +1,6 @@
 // Stand-in for the game's creature classes (namespace AIs). Each frame a live AI calls its
 // EnemyModule.UpdateEnemy() (by default a predator or human takes the player as enemy when near, else none),
-// walks toward its enemy and, in reach, attacks: DamageModule.OnAnimEvent (a side hit hurts a
+// walks toward its enemy (runs after a creature) and, in reach, attacks: DamageModule.OnAnimEvent (a side hit hurts a
 // near player) then DamageModule.GivePlayerDamage (hurts a near player). A human attacks only when
 // its attack goal's ShouldPerform() is true (enemy in its sight list, which holds the player).
 // The methods the plugin patches are never inlined, so its Harmony prefixes always run.
@@ -77,10 +77,12 @@ namespace AIs
             if (dist > 0.01f) transform.rotation = Quaternion.LookRotation(to);
             if (dist > m_Params.m_AttackRange)
             {
-                transform.position += to.normalized * Mathf.Min(m_Params.m_Speed * Time.deltaTime, dist - m_Params.m_AttackRange);
-                return;
+                float speed = enemy is AI ? 2f * m_Params.m_Speed : m_Params.m_Speed; // runs after creatures, stalks the player
+                float step = Mathf.Min(speed * Time.deltaTime, dist - m_Params.m_AttackRange);
+                transform.position += to.normalized * step;
+                dist -= step;
             }
-            if (Time.time < nextAttack) return;
+            if (dist > m_Params.m_AttackRange + 0.1f || Time.time < nextAttack) return;
             nextAttack = Time.time + 1f;
             if (this is HumanAI human)
             {
