@@ -106,6 +106,17 @@ public class SquadTests
     }
 
     [Fact]
+    public void AllyFightingNextToThePlayerNeverHitsThePlayer()
+    {
+        using var world = new World();
+        AI foe = world.Spawn(AI.AIID.GreenAnaconda, x: 0f, z: 2.5f);
+        world.Spawn(AI.AIID.Jaguar, ",\"ally\":true", x: 0f, z: 1f);
+        Assert.True(world.Until(() => foe.IsDead()));
+        Assert.DoesNotContain("of Jaguar", world.Log);
+        Assert.DoesNotContain("Jaguar (TikTok aliado) attacked", world.Log);
+    }
+
+    [Fact]
     public void PlayerCannotHurtAnAllyButAFoeCan()
     {
         using var world = new World();
