@@ -88,8 +88,7 @@ namespace BepInEx.Configuration
                 text.Append('[').Append(section).Append("]\n\n");
                 foreach (ConfigEntryBase e in entries)
                     if (e.Section == section)
-                        text.Append("## ").Append(e.Description).Append("\n# Default value: ").Append(e.DefaultText)
-                            .Append('\n').Append(e.Key).Append(" = ").Append(e.ValueText).Append("\n\n");
+                        text.Append("## ").Append(e.Description).Append('\n').Append(e.Key).Append(" = ").Append(e.ValueText).Append("\n\n");
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             File.WriteAllText(path, text.ToString());
@@ -100,16 +99,11 @@ namespace BepInEx.Configuration
     {
         internal string Section, Key, Description;
         internal abstract string ValueText { get; }
-        internal abstract string DefaultText { get; }
-
-        internal static string Format(object value) =>
-            value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 
     public class ConfigEntry<T> : ConfigEntryBase
     {
         readonly ConfigFile file;
-        readonly T defaultValue;
         internal T value;
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
@@ -118,7 +112,7 @@ namespace BepInEx.Configuration
             Section = section;
             Key = key;
             Description = description;
-            this.defaultValue = value = defaultValue;
+            value = defaultValue;
         }
 
         public T Value
@@ -127,8 +121,8 @@ namespace BepInEx.Configuration
             set { this.value = value; file.Save(); }
         }
 
-        internal override string ValueText => Format(value);
-        internal override string DefaultText => Format(defaultValue);
+        internal override string ValueText =>
+            value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 }
 
