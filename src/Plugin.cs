@@ -251,7 +251,7 @@ namespace GreenHellTikTokMod
                 {
                     try { result = func(); }
                     catch (Exception e) { error = e; }
-                    finally { done.Set(); }
+                    finally { try { done.Set(); } catch (ObjectDisposedException) { } } // quem esperava já desistiu
                 });
                 if (!done.WaitOne(timeoutMs))
                     throw new TimeoutException("o jogo não respondeu a tempo");
@@ -275,7 +275,7 @@ namespace GreenHellTikTokMod
 
         private void Execute(GameAction a)
         {
-            int amount = Mathf.Clamp(a.amount, 1, HardMaxPerAction);
+            int amount = Mathf.Clamp(a.amount, 1, cfgMaxPerAction.Value);
             Log.LogInfo($"[AÇÃO] {a.type} {a.id} x{amount} (@{a.user}) {a.label}");
             ShowHud(a);
 

@@ -16,6 +16,10 @@ public class ActionTests
         var (status, json) = world.Act("{\"type\":\"item\",\"id\":\"Pebble\"}");
         Assert.Equal(400, status);
         Assert.StartsWith("item inválido", json.GetProperty("error").GetString());
+
+        world.Call("POST", "/settings", "{\"maxPerAction\":2}");
+        world.Act("{\"type\":\"item\",\"id\":\"Stone\",\"amount\":500}", 40);
+        Assert.Equal(5, InventoryBackpack.Get().m_Items.Count);
     }
 
     [Fact]
