@@ -54,8 +54,8 @@ namespace GreenHellTikTokMod
             foreach (AI.AIID v in Enum.GetValues(typeof(AI.AIID)))
             {
                 // Only ids with a prefab are queued, so total counts just the creatures that will
-                // be attempted; -1 and BambooCrab are left out.
-                if ((int)v != -1 && v != AI.AIID.BambooCrab && GameCatalog.HasPrefab(v.ToString()))
+                // be attempted; None and BambooCrab are left out.
+                if (v != AI.AIID.None && v != AI.AIID.BambooCrab && GameCatalog.HasPrefab(v.ToString()))
                     ais.Add(v.ToString());
             }
             int total = items.Count + ais.Count;
@@ -260,16 +260,16 @@ namespace GreenHellTikTokMod
             // Bounds start from the first enabled non-particle renderer rather than from a default
             // Bounds, which would drag the world origin into the box.
             Bounds bounds = new Bounds();
-            bool bIsFoundInit = false;
+            bool found = false;
             foreach (Renderer r in holder.GetComponentsInChildren<Renderer>())
             {
                 if (!r.enabled || r is ParticleSystemRenderer) continue;
-                if (bIsFoundInit) bounds.Encapsulate(r.bounds);
-                else { bounds = r.bounds; bIsFoundInit = true; }
+                if (found) bounds.Encapsulate(r.bounds);
+                else { bounds = r.bounds; found = true; }
             }
             // Nothing visible, or a box whose diagonal is under 0.01, gives null and so a failed
             // photo.
-            if (!bIsFoundInit || bounds.size.sqrMagnitude < 1e-4f)
+            if (!found || bounds.size.sqrMagnitude < 1e-4f)
                 return null;
 
             GameObject camGo = new GameObject("TikTokPhotoCam");
@@ -277,9 +277,9 @@ namespace GreenHellTikTokMod
             GameObject fillGo = new GameObject("TikTokPhotoFill");
             RenderTexture rt = RenderTexture.GetTemporary(PhotoSize, PhotoSize, 24, RenderTextureFormat.ARGB32,
                                                           RenderTextureReadWrite.sRGB);
-            bool bOldFog = RenderSettings.fog;
-            AmbientMode bOldAmbMode = RenderSettings.ambientMode;
-            Color bOldAmb = RenderSettings.ambientLight;
+            bool oldFog = RenderSettings.fog;
+            AmbientMode oldAmbientMode = RenderSettings.ambientMode;
+            Color oldAmbientLight = RenderSettings.ambientLight;
             RenderTexture savedRT = RenderTexture.active;
             try
             {
@@ -332,9 +332,9 @@ namespace GreenHellTikTokMod
             }
             finally
             {
-                RenderSettings.fog = bOldFog;
-                RenderSettings.ambientMode = bOldAmbMode;
-                RenderSettings.ambientLight = bOldAmb;
+                RenderSettings.fog = oldFog;
+                RenderSettings.ambientMode = oldAmbientMode;
+                RenderSettings.ambientLight = oldAmbientLight;
                 RenderTexture.active = savedRT;
                 RenderTexture.ReleaseTemporary(rt);
                 UnityEngine.Object.Destroy(camGo);
@@ -402,12 +402,12 @@ namespace GreenHellTikTokMod
             minY = Mathf.Max(0, minY - pad);
             maxX = Mathf.Min(PhotoSize - 1, maxX + pad);
             maxY = Mathf.Min(PhotoSize - 1, maxY + pad);
-            int w2 = maxX - minX + 1, h2 = maxY - minY + 1;
-            Color32[] crop = new Color32[w2 * h2];
-            for (int row = 0; row < h2; row++)
-                Array.Copy(outPixels, (minY + row) * PhotoSize + minX, crop, row * w2, w2);
+            int cropWidth = maxX - minX + 1, cropHeight = maxY - minY + 1;
+            Color32[] crop = new Color32[cropWidth * cropHeight];
+            for (int row = 0; row < cropHeight; row++)
+                Array.Copy(outPixels, (minY + row) * PhotoSize + minX, crop, row * cropWidth, cropWidth);
 
-            Texture2D cropTex = new Texture2D(w2, h2, TextureFormat.ARGB32, false);
+            Texture2D cropTex = new Texture2D(cropWidth, cropHeight, TextureFormat.ARGB32, false);
             cropTex.SetPixels32(crop);
             cropTex.Apply();
             byte[] png = cropTex.EncodeToPNG();
