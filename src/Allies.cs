@@ -231,14 +231,14 @@ namespace GreenHellTikTokMod
                     return false;
                 }
                 // an AI that was hit by an ally hunts that ally while it stays near
-                AI revenge_target;
+                AI revengeTarget;
                 // Once the ally is dead or more than RevengeRadius away, the entry is removed and
                 // the game's normal logic resumes.
-                if (revenge.TryGetValue(ai, out revenge_target))
+                if (revenge.TryGetValue(ai, out revengeTarget))
                 {
-                    if (Alive(revenge_target) && Vector3.Distance(ai.transform.position, revenge_target.transform.position) <= RevengeRadius)
+                    if (Alive(revengeTarget) && Vector3.Distance(ai.transform.position, revengeTarget.transform.position) <= RevengeRadius)
                     {
-                        __instance.SetEnemy(revenge_target);
+                        __instance.SetEnemy(revengeTarget);
                         return false;
                     }
                     revenge.Remove(ai);
@@ -260,8 +260,7 @@ namespace GreenHellTikTokMod
                 AI ai = ModuleAI.Invoke(__instance);
                 if (ai == null || ai.m_EnemyModule == null) return true;
                 bool isAlly = IsAlly(ai);
-                Being raw = ai.m_EnemyModule.m_Enemy;
-                AI enemy = raw as AI;
+                AI enemy = ai.m_EnemyModule.m_Enemy as AI;
                 // An enemy that isn't an AI is the player or nothing.
                 if (enemy == null)
                 {
